@@ -68,7 +68,7 @@ namespace System.Windows.Controls {
 
     public class ContentControl : Control {
         private object content;
-        private UIElement[] contentElement = new UIElement[0];
+        private IList<UIElement> contentElement = NoChildren;
 
         // string content is shown by a TextBlock, as a template would
         public object Content {
@@ -138,7 +138,7 @@ namespace System.Windows.Controls {
 
 namespace System.Windows.Controls.Primitives {
     public class Popup : FrameworkElement {
-        private UIElement[] child = new UIElement[0];
+        private IList<UIElement> child = NoChildren;
 
         public Popup() {
             VisualTreeHelper.AddPopup(this);
@@ -147,7 +147,7 @@ namespace System.Windows.Controls.Primitives {
         public bool IsOpen { get; set; }
 
         public UIElement Child {
-            get { return child.Length != 0 ? child[0] : null; }
+            get { return child.Count != 0 ? child[0] : null; }
             set {
                 child = AdoptChild(value);
             }

@@ -54,15 +54,15 @@ namespace System.Windows {
     }
 
     public class UIElement : DependencyObject {
-        private static readonly IList<UIElement> noChildren = new UIElement[0];
+        internal static readonly IList<UIElement> NoChildren = new UIElement[0];
 
         internal UIElement VisualParent { get; set; }
-        internal virtual IList<UIElement> VisualChildren { get { return noChildren; } }
+        internal virtual IList<UIElement> VisualChildren { get { return NoChildren; } }
 
         // the visual children of an element that holds one child, or none
-        internal UIElement[] AdoptChild(UIElement child) {
+        internal IList<UIElement> AdoptChild(UIElement child) {
             if (child == null) {
-                return new UIElement[0];
+                return NoChildren;
             }
             child.VisualParent = this;
             return new[] { child };
