@@ -20,6 +20,7 @@ namespace Example {
                 colors.Items.Add(item);
                 Place(null, item, 0, 30 * i, 150, 30);
             }
+            Place(root, new ListBox { Name = "EmptyList" }, 170, 150, 60, 90);
             Place(root, new Button { Content = "Help" }, 220, 80, 80, 30);
             Place(root, new Button { Content = "Help" }, 310, 80, 80, 30);
 

@@ -277,6 +277,9 @@ namespace SLHook {
                     if (!hierarchyElemIDs.Contains(topParentResultElemId)) {
                         hierarchyElemIDs.Add(topParentResultElemId);
                     }
+                    else {
+                        elemToIdMap[topParent].refCount--;
+                    }
                 }
             }
 
@@ -641,7 +644,7 @@ namespace SLHook {
 
             // retrieve items
             var items = new List<string>();
-            foreach (AutomationPeer ap in peer.GetChildren()) {
+            foreach (AutomationPeer ap in peer.GetChildren() ?? new List<AutomationPeer>()) {
                 ISelectionItemProvider selectionItem = ap.GetPattern(PatternInterface.SelectionItem) as ISelectionItemProvider;
                 if (selectionItem != null) {
                     if (!selectedOnly || selectionItem.IsSelected) {
@@ -682,11 +685,13 @@ namespace SLHook {
                 return results;
             }
 
-            foreach (AutomationPeer ap in peer.GetChildren()) {
+            bool found = false;
+            foreach (AutomationPeer ap in peer.GetChildren() ?? new List<AutomationPeer>()) {
                 ISelectionItemProvider selectionItem = ap.GetPattern(PatternInterface.SelectionItem) as ISelectionItemProvider;
 
                 if (selectionItem != null) {
                     if (Wildcard.equalsOrMatch(GetTextContent(ap, true), itemToSelect)) {
+                        found = true;
                         if (selectionItem.IsSelected) {
                             break;
                         }
@@ -698,7 +703,7 @@ namespace SLHook {
                 }
             }
 
-            results.Add(SLB_NOERR);  // status field
+            results.Add(found ? SLB_NOERR : SLB_OP_NOT_SUPPORTED);  // status field
             return results;
         }
 

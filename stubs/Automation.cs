@@ -93,8 +93,9 @@ namespace System.Windows.Automation.Peers {
             return control != null && control.Content is string ? (string)control.Content : "";
         }
 
+        // null when the owner has no children, as the runtime answers
         public override List<AutomationPeer> GetChildren() {
-            return Owner.VisualChildren.Select(CreatePeerForElement).ToList();
+            return Owner.VisualChildren.Count == 0 ? null : Owner.VisualChildren.Select(CreatePeerForElement).ToList();
         }
     }
 }
