@@ -196,13 +196,14 @@ namespace SLHook.Tests {
         [Fact]
         public void ListAllAndSelectedItems() {
             string colors = Id("ColorList");
+            string empty = Id("EmptyList");
             Assert.Equal("""[1,0,3,"Red","Green","Blue"]""", Send($"""[1,16,0,"{colors}",false]"""));
             Assert.Equal("[2,0]", Send($"""[2,17,0,"{colors}","Blue"]"""));
             Assert.Equal("""[3,0,1,"Blue"]""", Send($"""[3,16,0,"{colors}",true]"""));
             // no item matches, or the list has none
             Assert.Equal("[4,-14]", Send($"""[4,17,0,"{colors}","Purple"]"""));
-            Assert.Equal("[5,0,0]", Send($"""[5,16,0,"{Id("EmptyList")}",false]"""));
-            Assert.Equal("[6,-14]", Send($"""[6,17,0,"{Id("EmptyList")}","Red"]"""));
+            Assert.Equal("[5,0,0]", Send($"""[5,16,0,"{empty}",false]"""));
+            Assert.Equal("[6,-14]", Send($"""[6,17,0,"{empty}","Red"]"""));
         }
 
         [Fact]
