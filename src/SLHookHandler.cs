@@ -47,7 +47,7 @@ namespace SLHook {
 
         int pid = -1;
 
-        static int lastElemeID = 1;
+        static int lastElemID = 1;
 
         class IDRefCount {
             public IDRefCount(long newId) {
@@ -286,8 +286,8 @@ namespace SLHook {
             JsonArray results = new JsonArray();
             results.Add(SLB_NOERR);  // status field
             results.Add(hierarchyElemIDs.Count);
-            foreach(var elemId0 in hierarchyElemIDs) {
-                results.Add(elemId0);
+            foreach(var hierarchyElemId in hierarchyElemIDs) {
+                results.Add(hierarchyElemId);
             }
 
             return results;
@@ -739,13 +739,13 @@ namespace SLHook {
             JsonArray results = new JsonArray();
             results.Add(SLB_NOERR);  // status field
             results.Add(parents.Count);
-            foreach (var elemId0 in parents) {
-                results.Add(elemId0);
+            foreach (var parentId in parents) {
+                results.Add(parentId);
             }
 
             results.Add(interestingIndexes.Count);
-            foreach (var interestingIndex0 in interestingIndexes) {
-                results.Add(interestingIndex0);
+            foreach (var interestingIndex in interestingIndexes) {
+                results.Add(interestingIndex);
             }
             return results;
         }
@@ -1134,10 +1134,10 @@ namespace SLHook {
                 return elRefID.id;
             }
 
-            long elemIdToReturn = lastElemeID;
+            long elemIdToReturn = lastElemID;
             elemToIdMap.Add(elem, new IDRefCount(elemIdToReturn));
             idToElemMap.Add(elemIdToReturn, elem);
-            lastElemeID++;
+            lastElemID++;
 
             return elemIdToReturn;
         }
