@@ -485,8 +485,7 @@ namespace SLHook {
 
             int idx = 0;
             string elemType = GetElemType(elem);
-            string elemName = "";
-            elemName = (string)elem.GetValue(FrameworkElement.NameProperty);
+            string elemName = (string)elem.GetValue(FrameworkElement.NameProperty);
 
             string elemTxt = "";
             if (String.IsNullOrWhiteSpace(elemName)) {
