@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Automation.Peers;
@@ -1242,7 +1241,7 @@ namespace SLHook {
                     // If accessed from a non-UI thread, dispatch the console.log call 
                     // asynchronously back on the UI thread to avoid blocking it for the call duration
                     if (!dispatcher.CheckAccess()) {
-                        dispatcher.BeginInvoke((ThreadStart)(() => loggerFunc.InvokeSelf(new object[] { output })));
+                        dispatcher.BeginInvoke(() => loggerFunc.InvokeSelf(new object[] { output }));
                     }
                     else {
                         loggerFunc.InvokeSelf(new object[] { output });
